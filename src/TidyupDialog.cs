@@ -5,7 +5,7 @@ using Eto.Drawing;
 using Rhino;
 using Rhino.UI;
 using Grasshopper.Kernel;
-using Grasshopper.Instances;
+using Grasshopper;
 using System.Linq;
 using Grasshopper.Plugin;
 
