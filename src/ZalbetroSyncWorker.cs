@@ -56,6 +56,8 @@ namespace PribeVia
                 string userObjectsPath = Grasshopper.Folders.DefaultUserObjectFolder;
 
                 var supabase = PribeViaPriority.SupabaseClient;
+                // Without a client the selected files cannot be listed, so none is deleted.
+                if (supabase == null && settings.SyncedComponentIds.Count > 0) return;
                 if (supabase != null && settings.SyncedComponentIds.Count > 0)
                 {
                     RhinoApp.WriteLine("Zalbetro: Fetching components from Supabase...");
