@@ -21,8 +21,8 @@ namespace PribeVia
             Height = 600;
 
             // Category names are compared ignoring case, matching hiddenSet below.
-            var categoryTotalCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var categoryHiddenCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var categoryTotalCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             
             int totalObsoleteCount = 0;
             int hiddenObsoleteCount = 0;
@@ -41,17 +41,17 @@ namespace PribeVia
                 var category = proxy.Desc.Category;
                 if (string.IsNullOrWhiteSpace(category)) continue;
 
-                if (!categoryHiddenCounts.ContainsKey(category)) 
+                if (!categoryTotalCounts.ContainsKey(category)) 
                 {
-                    categoryHiddenCounts[category] = 0;
                     categoryTotalCounts[category] = 0;
+                    categoryHiddenCounts[category] = 0;
                 }
                 
-                categoryHiddenCounts[category]++;
-                if (proxy.Exposure == GH_Exposure.hidden) categoryTotalCounts[category]++;
+                categoryTotalCounts[category]++;
+                if (proxy.Exposure == GH_Exposure.hidden) categoryHiddenCounts[category]++;
             }
 
-            var knownCategories = categoryHiddenCounts.Keys.OrderBy(c => c).ToList();
+            var knownCategories = categoryTotalCounts.Keys.OrderBy(c => c).ToList();
 
             // Determine fully hidden categories for initial state
             var hiddenCategories = new List<string>();
@@ -59,7 +59,7 @@ namespace PribeVia
             {
                 // A category starts out checked as hidden only when every non-obsolete proxy in it
                 // is hidden.
-                if (categoryTotalCounts[c] == categoryHiddenCounts[c] && categoryHiddenCounts[c] > 0)
+                if (categoryHiddenCounts[c] == categoryTotalCounts[c] && categoryTotalCounts[c] > 0)
                 {
                     hiddenCategories.Add(c);
                 }
