@@ -69,11 +69,11 @@ namespace PribeVia
             // there are none.
             bool obsoleteVisible = totalObsoleteCount > 0 && hiddenObsoleteCount < totalObsoleteCount;
 
-            var jsonCategories = System.Uri.EscapeDataString(string.Join(",", knownCategories));
-            var jsonHidden = System.Uri.EscapeDataString(string.Join(",", hiddenCategories));
+            var categoriesQuery = System.Uri.EscapeDataString(string.Join(",", knownCategories));
+            var hiddenQuery = System.Uri.EscapeDataString(string.Join(",", hiddenCategories));
 
             var webView = new WebView();
-            webView.Url = new Uri($"http://localhost:3000/tidyup?categories={jsonCategories}&hidden={jsonHidden}&obsolete={obsoleteVisible.ToString().ToLower()}");
+            webView.Url = new Uri($"http://localhost:3000/tidyup?categories={categoriesQuery}&hidden={hiddenQuery}&obsolete={obsoleteVisible.ToString().ToLower()}");
 
             webView.DocumentLoading += (s, e) =>
             {
@@ -90,10 +90,10 @@ namespace PribeVia
                     var hiddenSet = new HashSet<string>(hiddenRaw.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
                     
                     // A missing or unparsable value makes obsolete components visible.
-                    bool obsoleteV = true;
+                    bool showObsolete = true;
                     if (query.ContainsKey("obsolete") && bool.TryParse(query["obsolete"], out bool obsRaw))
                     {
-                        obsoleteV = obsRaw;
+                        showObsolete = obsRaw;
                     }
 
                     // Apply component visibilities
@@ -104,7 +104,7 @@ namespace PribeVia
                         {
                             // Showing a component sets its exposure to primary, so any earlier
                             // tier, such as secondary, is not kept.
-                            GH_Exposure targetExp = obsoleteV ? GH_Exposure.primary : GH_Exposure.hidden;
+                            GH_Exposure targetExp = showObsolete ? GH_Exposure.primary : GH_Exposure.hidden;
                             if (proxy.Exposure != targetExp)
                             {
                                 proxy.Exposure = targetExp;
