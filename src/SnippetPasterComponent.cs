@@ -73,7 +73,7 @@ namespace PribeVia
             RhinoApp.WriteLine("Zalbetro Debug: Scheduling async unpack...");
             // Schedule executing the unpack logic on the next solution cycle
             // so that the document drag-and-drop handler has finished completely.
-            document.ScheduleSolution(5, new GH_Document.GH_ScheduleDelegate(UnpackCallback));
+            document.ScheduleSolution(5, UnpackCallback);
         }
 
         /// <summary>
